@@ -85,8 +85,8 @@ namespace PreAgentUpgradeChecker
       private const string SCOUT_AGENT_SIGFILE_URL = "http://downloads.example/AUC/AU/evteto-agentupgradechecker.sig";
       private const string SCOUT_AGENT_TMP_FILENAME = "evteto-agentupgradechecker-tmp";
       private const string SCOUT_AGENT_SIGFILE_TMP_FILENAME = "evteto-agentupgradechecker-tmp.sig";
-      private const string SCOUT_AGENT_FILENAME = "evteto-agentupgradechecker";
-      private const string SCOUT_AGENT_SIGFILE_FILENAME = "evteto-agentupgradechecker.sig";
+      public const string SCOUT_AGENT_FILENAME = "evteto-agentupgradechecker";
+      public const string SCOUT_AGENT_SIGFILE_FILENAME = "evteto-agentupgradechecker.sig";
       private const string SCOUT_AGENT_RESULTSPAGE_FILENAME = "agentupgradechecker-results.html";
 
       public const string LOCALE_DIR = "locale";
@@ -1062,7 +1062,7 @@ namespace PreAgentUpgradeChecker
             fs.Close();
 
             fileName = fileName.Replace("\\", "/");
-            resultPageLocation = "file:///" + fileName;
+            resultPageLocation = "file:///" + fileName.TrimStart('/');
          }
          catch(Exception e)
          {
@@ -1285,7 +1285,7 @@ namespace PreAgentUpgradeChecker
             fs.Close();
 
             fileName = fileName.Replace("\\", "/");
-            host.ReportUrl = "file:///" + fileName;
+            host.ReportUrl = "file:///" + fileName.TrimStart('/');
          }
          catch (Exception e)
          {
