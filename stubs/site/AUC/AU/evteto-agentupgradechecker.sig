@@ -1,0 +1,1 @@
+Stand-in signature of the scout agent.
