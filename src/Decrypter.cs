@@ -11,7 +11,7 @@ namespace PreAgentUpgradeChecker
    {
       //Enviroment variable that holds the path of %ALLUSERSPROFILE%
       public const string ALLUSERSPROFILE = "ALLUSERSPROFILE";
-      public const string SSL_KEY_FILENAME = "SSL/private.key";
+      private const string SSL_KEY_FILENAME = "SSL/private.key";
 
       private static RSA _rsa = null;
 

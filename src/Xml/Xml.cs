@@ -1,3 +1,4 @@
+//PreAgentUpgradeImpl names this namespace and uses nothing in it yet.
 namespace PreAgentUpgradeChecker.Xml
 {
 }
