@@ -695,10 +695,10 @@ namespace PreAgentUpgradeChecker
                if (!String.IsNullOrEmpty(_userName))
                {
                   // Adding table owner from the connection to the Queries/SPs
-                  host_soap_query = host_soap_query.Replace("VPX_HOST", _userName + ".VPX_HOST");
-                  host_info_query = host_info_query.Replace("VPX_HOST", _userName + ".VPX_HOST");
+                  host_soap_query = HOST_SOAP_QUERY.Replace("VPX_HOST", _userName + ".VPX_HOST");
+                  host_info_query = HOST_INFO_QUERY.Replace("VPX_HOST", _userName + ".VPX_HOST");
                   host_info_query = host_info_query.Replace("VPX_ENTITY", _userName + ".VPX_ENTITY");
-                  host_info_query_no_soap = host_info_query_no_soap.Replace("VPX_HOST", _userName + ".VPX_HOST");
+                  host_info_query_no_soap = HOST_INFO_QUERY_NO_SOAP.Replace("VPX_HOST", _userName + ".VPX_HOST");
                   host_info_query_no_soap = host_info_query_no_soap.Replace("VPX_ENTITY", _userName + ".VPX_ENTITY");
                }
             }

@@ -79,7 +79,9 @@ namespace PreAgentUpgradeChecker.Tests
       [Fact]
       public void GetHostList_PrefixesTheTableOwner_WhenVpxHostIsNotReadable()
       {
-         Assert.Equal(4, StandIns.Connect("VPXOWNER", "vpxdb", "ownerpass").GetHostList().Count);
+         PreAgentUpgradeImpl checker = StandIns.Connect("VPXOWNER", "vpxdb", "ownerpass");
+         Assert.Equal(4, checker.GetHostList().Count);
+         Assert.Equal(4, checker.GetHostList().Count);
       }
 
       [Fact]
