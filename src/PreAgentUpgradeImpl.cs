@@ -295,7 +295,7 @@ namespace PreAgentUpgradeChecker
             catch (Exception ex)
             {
                Global.Log.Trace("There was an error in decrypting password for DB ", ex);
-               return;
+               throw;
             }
          }
          else

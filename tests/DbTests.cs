@@ -66,6 +66,9 @@ namespace PreAgentUpgradeChecker.Tests
          string encrypted = File.ReadAllText(Path.Combine(StandIns.Stubs, "vc", "vpxuser-password")).Trim();
          checker.ConnectToDbWithVCCredentials("VPXDB", "vpxuser", encrypted, true);
          Assert.Equal(4, checker.GetHostList().Count);
+
+         //The munged password given as an encrypted one does not decrypt.
+         Assert.ThrowsAny<Exception>(() => checker.ConnectToDbWithVCCredentials("VPXDB", "vpxuser", "2M+kr7O1uKyj", true));
       }
 
       [Fact]
