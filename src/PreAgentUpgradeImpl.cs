@@ -142,7 +142,7 @@ namespace PreAgentUpgradeChecker
                   strLine = strLine.Trim();
                   if (strLine != "")
                   {
-                     string[] res = strLine.Split(separator);
+                     string[] res = strLine.Split(separator, 2);
                      if (res.Length == 2)
                      {
                         res[0] = res[0].Trim();
