@@ -1051,8 +1051,8 @@ namespace PreAgentUpgradeChecker
             string fileName = PathCombine(path, RESULTSPAGE_FILENAME);
 
             //Open/create the file for writing
-            IO.FileStream fs = new IO.FileStream(fileName, IO.FileMode.Create, IO.FileAccess.Write, IO.FileShare.None);
-            IO.StreamWriter file = new IO.StreamWriter(fs);
+            using IO.FileStream fs = new IO.FileStream(fileName, IO.FileMode.Create, IO.FileAccess.Write, IO.FileShare.None);
+            using IO.StreamWriter file = new IO.StreamWriter(fs);
             string header = GetReportHtmlHeader();
             string body = GetReportHtmlBody(completed, success, fail);
             file.Write(header + body);
@@ -1274,8 +1274,8 @@ namespace PreAgentUpgradeChecker
             fileName = PathCombine(path, fileName);
 
             //Open/create the file for writing
-            IO.FileStream fs = new IO.FileStream(fileName, IO.FileMode.Create, IO.FileAccess.Write, IO.FileShare.None);
-            IO.StreamWriter file = new IO.StreamWriter(fs);
+            using IO.FileStream fs = new IO.FileStream(fileName, IO.FileMode.Create, IO.FileAccess.Write, IO.FileShare.None);
+            using IO.StreamWriter file = new IO.StreamWriter(fs);
             string header = GetHostReportHtmlHeader(host);
             string body = GetHostReportHtmlBody(host);
             file.Write(header + body);
