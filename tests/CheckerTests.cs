@@ -9,7 +9,7 @@ using Xunit;
 namespace PreAgentUpgradeChecker.Tests
 {
    /// <summary>
-   /// J1, J2, J5, J6, J7 and the program's start, on the stand-ins.
+   /// Initialising, updating, checking the hosts, the reports, the host list and the program's start, on the stand-ins.
    /// </summary>
    public class CheckerTests
    {
@@ -30,7 +30,7 @@ namespace PreAgentUpgradeChecker.Tests
       public void GetLatestVersion_ReplacesTheFiles_OrKeepsThemWhenTheSiteIsDown()
       {
          string location = Directory.CreateTempSubdirectory("auc-update-").FullName;
-         string descriptions = Path.Combine(location, "locale", "en_us", PreAgentUpgradeImpl.ERROR_DES_FILENAME + "-en_us.txt");
+         string descriptions = Path.Combine(location, PreAgentUpgradeImpl.LOCALE_DIR, "en_us", PreAgentUpgradeImpl.ERROR_DES_FILENAME + "-en_us.txt");
          string agent = Path.Combine(location, PreAgentUpgradeImpl.SCOUT_AGENT_FILENAME);
          Directory.CreateDirectory(Path.GetDirectoryName(descriptions));
          File.WriteAllText(descriptions, "old");
@@ -50,7 +50,7 @@ namespace PreAgentUpgradeChecker.Tests
 
          Assert.True(new PreAgentUpgradeImpl().GetLatestVersion(location, "en_us"));
          string site = Path.Combine(StandIns.Stubs, "site", "AUC", "AU");
-         Assert.Equal(File.ReadAllText(Path.Combine(site, "locale", "en_us", Path.GetFileName(descriptions))), File.ReadAllText(descriptions));
+         Assert.Equal(File.ReadAllText(Path.Combine(site, PreAgentUpgradeImpl.LOCALE_DIR, "en_us", Path.GetFileName(descriptions))), File.ReadAllText(descriptions));
          Assert.Equal(File.ReadAllText(Path.Combine(site, PreAgentUpgradeImpl.SCOUT_AGENT_FILENAME)), File.ReadAllText(agent));
          Assert.True(File.Exists(agent + ".sig"));
       }

@@ -8,7 +8,7 @@ using Xunit;
 namespace PreAgentUpgradeChecker.Tests
 {
    /// <summary>
-   /// J3, J4: every way to connect to the VPX DB, and the host list read through each.
+   /// Every way to connect to the VPX DB, and the host list read through each.
    /// </summary>
    public class DbTests
    {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using PreAgentUpgradeChecker;
+using VirtualInfrastructure.Nfc;
 using Xunit;
 
 //The checker keeps its DB and location state in static fields: one test at a time.
@@ -23,7 +24,7 @@ namespace PreAgentUpgradeChecker.Tests
       {
          Environment.SetEnvironmentVariable(PreAgentUpgradeImpl.TEMP, Temp);
          Environment.SetEnvironmentVariable(Decrypter.ALLUSERSPROFILE, Path.Combine(Stubs, "vc"));
-         Environment.SetEnvironmentVariable("NFC_HOSTS", Path.Combine(Stubs, "hosts"));
+         Environment.SetEnvironmentVariable(NfcClient.HOSTS_FOLDER, Path.Combine(Stubs, "hosts"));
          WebRequest.DefaultWebProxy = new WebProxy(SITE);
       }
 
