@@ -423,7 +423,7 @@ namespace PreAgentUpgradeChecker
 
                   if (_lastCheckedHostList.ContainsKey(hostName))
                   {
-                     HostInfo h = ((HostInfo)_lastCheckedHostList[hostName]);
+                     HostInfo h = _lastCheckedHostList[hostName];
                      h.Status = statusVal;
                      h.LastCheckedTime = DateTime.Parse(time);
                      h.ReportUrl = reportUrl;                       
@@ -601,7 +601,7 @@ namespace PreAgentUpgradeChecker
                //If already known - reuse the last status.
                if (_lastCheckedHostList.ContainsKey(host.Name))
                {
-                  host.Status = ((HostInfo)_lastCheckedHostList[host.Name]).Status;
+                  host.Status = _lastCheckedHostList[host.Name].Status;
                }
                else
                {
