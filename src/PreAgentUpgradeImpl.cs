@@ -555,12 +555,10 @@ namespace PreAgentUpgradeChecker
          {
             if (string.Compare(e.Message, NOHOST) == 0)
             {
-               Exception ex = new Exception(string.Format(Strings.NoHostError, _dsn));
-               throw ex;
+               throw new Exception(string.Format(Strings.NoHostError, _dsn));
             }
             Global.Log.Trace(string.Format(Strings.DBError, _dsn), e);
-            Exception dbe = new Exception(string.Format(Strings.DBError, _dsn), e);
-            throw dbe;
+            throw new Exception(string.Format(Strings.DBError, _dsn), e);
          }
 
          for (int i = 0; i < list.Count; i++)
@@ -672,8 +670,7 @@ namespace PreAgentUpgradeChecker
                   findUserCommand.CommandText = "SELECT ID FROM " + _userName + ".VPX_HOST";
                else
                {
-                  Exception dbExp = new Exception(String.Format(Strings.NoHostError, _dsn));
-                  throw dbExp;
+                  throw new Exception(String.Format(Strings.NoHostError, _dsn));
                }
 
                userCheckReader = findUserCommand.ExecuteReader();
@@ -685,8 +682,7 @@ namespace PreAgentUpgradeChecker
 
                if (String.IsNullOrEmpty(id1))
                {
-                  Exception dbe = new Exception(String.Format(Strings.NoHostError, _dsn));
-                  throw dbe;
+                  throw new Exception(String.Format(Strings.NoHostError, _dsn));
                }
 
                //Close the data reader as soon as possible.
@@ -707,8 +703,7 @@ namespace PreAgentUpgradeChecker
                if (userCheckReader != null)
                   userCheckReader.Close();
 
-               Exception dbe1 = new Exception(String.Format(Strings.NoHostError, _dsn), userEx);
-               throw dbe1;
+               throw new Exception(String.Format(Strings.NoHostError, _dsn), userEx);
             }
          }
 
@@ -785,8 +780,7 @@ namespace PreAgentUpgradeChecker
             if (soapHostReader != null)
                soapHostReader.Close();
 
-            Exception dbe = new Exception(String.Format(Strings.DBError, _dsn), ex);
-            throw dbe;
+            throw new Exception(String.Format(Strings.DBError, _dsn), ex);
          }         
 
          return list;
@@ -816,8 +810,7 @@ namespace PreAgentUpgradeChecker
          {
             byte[] dec = Decrypter.Decrypt(host.EncryptedPassword);
             UTF8Encoding encoder = new UTF8Encoding();
-            string decPwd = encoder.GetString(dec);
-            host.Password = decPwd;
+            host.Password = encoder.GetString(dec);
          }
          catch (Exception ex)
          {
@@ -908,8 +901,7 @@ namespace PreAgentUpgradeChecker
             }
             //It's tough to catch the right kind of exception back here. So, just trace it.
             Global.Log.Trace(String.Format(Strings.DBError, e.Message), e);
-            Exception dbe = new Exception(String.Format(Strings.DBError, e.Message), e);
-            throw dbe;
+            throw new Exception(String.Format(Strings.DBError, e.Message), e);
          }
       }  
 
@@ -1078,7 +1070,6 @@ namespace PreAgentUpgradeChecker
       private string GetReportHtmlHeader()
       {
          StringBuilder sb = new StringBuilder();
-         string reportHtmlHeader = "";
          using (IO.TextWriter output = new IO.StringWriter(sb))
          {
             output.WriteLine("<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.01//EN\" " +
@@ -1104,9 +1095,7 @@ namespace PreAgentUpgradeChecker
             output.WriteLine(@"<meta name=""description"" content="""">");
             output.WriteLine("</head>");
          }
-         reportHtmlHeader = sb.ToString();
-
-         return reportHtmlHeader;
+         return sb.ToString();
       }
 
       /// <summary>
@@ -1117,7 +1106,6 @@ namespace PreAgentUpgradeChecker
       {
          DateTime time = DateTime.Now;
          StringBuilder sb = new StringBuilder();
-         string reportHtmlBody = "";
          using (IO.TextWriter output = new IO.StringWriter(sb))
          {
             output.WriteLine("<body>");
@@ -1254,8 +1242,7 @@ namespace PreAgentUpgradeChecker
             output.WriteLine("</body>");
             output.WriteLine("</html>");
          }
-         reportHtmlBody = sb.ToString();
-         return reportHtmlBody;
+         return sb.ToString();
 
       }
 
@@ -1302,7 +1289,6 @@ namespace PreAgentUpgradeChecker
       private string GetHostReportHtmlHeader(HostInfo host)
       {
          StringBuilder sb = new StringBuilder();
-         string reportHtmlHeader = "";
          using (IO.TextWriter output = new IO.StringWriter(sb))
          {
             output.WriteLine("<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.01//EN\" " +
@@ -1328,9 +1314,7 @@ namespace PreAgentUpgradeChecker
             output.WriteLine(@"<meta name=""description"" content="""">");
             output.WriteLine("</head>");
          }
-         reportHtmlHeader = sb.ToString();
-
-         return reportHtmlHeader;
+         return sb.ToString();
       }
 
       /// <summary>
@@ -1343,7 +1327,6 @@ namespace PreAgentUpgradeChecker
          DateTime time = DateTime.Now;
          host.LastCheckedTime = time;
          StringBuilder sb = new StringBuilder();
-         string reportHtmlBody = "";
          using (IO.TextWriter output = new IO.StringWriter(sb))
          {
             output.WriteLine("<body>");
@@ -1431,8 +1414,7 @@ namespace PreAgentUpgradeChecker
             output.WriteLine("</body>");
             output.WriteLine("</html>");
          }
-         reportHtmlBody = sb.ToString();
-         return reportHtmlBody;
+         return sb.ToString();
 
       }      
 
@@ -1460,8 +1442,7 @@ namespace PreAgentUpgradeChecker
             return null;
          }
          int passLength = passEncoded.Length;
-         char[] decBuf = new char[passLength];
-         decBuf = passEncoded.ToCharArray();
+         char[] decBuf = passEncoded.ToCharArray();
 
          if (decBuf.Length == 0)
          {
