@@ -674,13 +674,13 @@ namespace PreAgentUpgradeChecker
                }
 
                userCheckReader = findUserCommand.ExecuteReader();
-               string  id1 = "";
+               string  id = "";
                if (userCheckReader.Read())
                {
-                  id1 = ConvertStr(userCheckReader.GetValue(0));
+                  id = ConvertStr(userCheckReader.GetValue(0));
                }
 
-               if (String.IsNullOrEmpty(id1))
+               if (String.IsNullOrEmpty(id))
                {
                   throw new Exception(String.Format(Strings.NoHostError, _dsn));
                }
