@@ -164,7 +164,7 @@ namespace PreAgentUpgradeChecker
          //To make sure that the nfclib get loaded.
          try
          {
-            NfcClient client = new NfcClient("", "", "", 0);
+            new NfcClient("", "", "", 0);
          }
          catch { }
       }
@@ -490,9 +490,7 @@ namespace PreAgentUpgradeChecker
                //Writing start of hosts
                writer.WriteStartElement("hosts");
 
-               ICollection<HostInfo> c = _lastCheckedHostList.Values;
-
-               foreach (var host in c)
+               foreach (var host in _lastCheckedHostList.Values)
                {
                   
                   string name = host.Name;
@@ -628,7 +626,6 @@ namespace PreAgentUpgradeChecker
          OdbcDataReader reader = null;
          OdbcDataReader soapHostReader = null;
          OdbcDataReader tableNameReader = null;
-         OdbcDataReader userNameReader = null;
          OdbcDataReader userCheckReader = null;
 
          //check whether VPX_HOST or tableOwner prefix VPX_HOST exists.
